@@ -1,0 +1,14 @@
+/*
+ * Articles view code-behind, which only loads its XAML components.
+ */
+using System.Windows.Controls;
+
+namespace NorvaNor.Desktop.Views;
+
+public partial class ArticlesView : UserControl
+{
+    public ArticlesView()
+    {
+        InitializeComponent();
+    }
+}

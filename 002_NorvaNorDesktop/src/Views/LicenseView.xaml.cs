@@ -1,0 +1,14 @@
+/*
+ * Licence view code-behind, which only loads its XAML components.
+ */
+using System.Windows.Controls;
+
+namespace NorvaNor.Desktop.Views;
+
+public partial class LicenseView : UserControl
+{
+    public LicenseView()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,14 @@
+/*
+ * Message view code-behind, which only loads its XAML components.
+ */
+using System.Windows.Controls;
+
+namespace NorvaNor.Desktop.Views;
+
+public partial class MessageView : UserControl
+{
+    public MessageView()
+    {
+        InitializeComponent();
+    }
+}

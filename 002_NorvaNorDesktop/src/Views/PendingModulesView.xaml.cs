@@ -1,0 +1,14 @@
+/*
+ * Pending modules view code-behind, which only loads its XAML components.
+ */
+using System.Windows.Controls;
+
+namespace NorvaNor.Desktop.Views;
+
+public partial class PendingModulesView : UserControl
+{
+    public PendingModulesView()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,14 @@
+/*
+ * Settings view code-behind, which only loads its XAML components.
+ */
+using System.Windows.Controls;
+
+namespace NorvaNor.Desktop.Views;
+
+public partial class SettingsView : UserControl
+{
+    public SettingsView()
+    {
+        InitializeComponent();
+    }
+}
