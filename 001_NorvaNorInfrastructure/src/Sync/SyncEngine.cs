@@ -52,7 +52,7 @@ public sealed class SyncEngine
             int pushed = 0, confirmed = 0, rejected = 0, failed = 0, changes = 0;
             try
             {
-                var due = outbox.Due(clock.GetUtcNow(), take: 50);
+                var due = outbox.Due(clock.GetUtcNow(), limit: 50);
                 if (due.Count > 0)
                 {
                     // Marking before the request lets ReleaseInFlight find and fail these
@@ -70,7 +70,7 @@ public sealed class SyncEngine
                         pushed++;
                         switch (r.State)
                         {
-                            case SyncState.Applied: confirmed++; break;
+                            case SyncState.Confirmed: confirmed++; break;
                             case SyncState.Rejected:
                             case SyncState.Conflict: rejected++; break;
                             default: failed++; break;

@@ -97,7 +97,7 @@ public sealed class UpdateService
                 "Cette version n'est plus prise en charge : la mise à jour est obligatoire.");
         }
         // Past the checks above, Required only chooses between the two "available" statuses.
-        return new UpdateCheck(m.Required ? UpdateCheckStatus.RequiredUpdateAvailable : UpdateCheckStatus.UpdateAvailable, m, null);
+        return new UpdateCheck(m.Required ? UpdateCheckStatus.Required : UpdateCheckStatus.Available, m, null);
     }
 
     /// <summary>
@@ -175,11 +175,6 @@ public sealed class UpdateService
         return bak;
     }
 }
-
-/// <summary>
-/// Offline comes only from CheckAsync; every other status comes from Evaluate.
-/// </summary>
-public enum UpdateCheckStatus { UpToDate, UpdateAvailable, RequiredUpdateAvailable, Unsupported, InvalidSignature, Offline }
 
 /// <summary>Résultat d'un contrôle de mise à jour, sans jamais lancer l'installation.</summary>
 public sealed record UpdateCheck(UpdateCheckStatus Status, UpdateManifest? Manifest, string? Message);

@@ -5,23 +5,6 @@
  */
 namespace NorvaNor.Domain.Security;
 
-public enum Permission
-{
-    CatalogRead, CatalogEdit,
-    CustomersRead, CustomersEdit,
-    QuotesRead, QuotesEdit,
-    DeliveriesRead, DeliveriesEdit,
-    SalesRead, SalesEdit,
-    PurchasesRead, PurchasesEdit,
-    ExpensesRead, ExpensesCreate,
-    CashJournalRead,
-    ComplaintsRead, ComplaintsEdit,
-    CreditsRead,
-    WorkersFinishersRead,
-    RentRead,
-    AdminUsers, AdminSites,
-}
-
 /// <summary>Role-to-permission matrix. Pure domain truth so UI and API share it.</summary>
 public static class Roles
 {
