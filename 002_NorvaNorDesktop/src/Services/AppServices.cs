@@ -79,17 +79,17 @@ public sealed class AppServices
         var verifier = new LicenseVerifier(Config.LicensePublicKey!);
         License = verifier.Verify(token);
         // Checked in this order: no licence file gives Missing, a token that fails verification
-        // gives Tampered, and only a verified token reaches the policy.
+        // gives Invalid, and only a verified token reaches the policy.
         if (token is null) { LicenseStatus = LicenseStatus.Missing; return; }
-        if (License is null) { LicenseStatus = LicenseStatus.Tampered; return; }
+        if (License is null) { LicenseStatus = LicenseStatus.Invalid; return; }
         var now = DateTimeOffset.UtcNow;
         // A stored timestamp that is absent or cannot be parsed counts as never seen.
         var lastSeen = Store.GetState("license_last_seen_utc") is { } raw
             && DateTimeOffset.TryParse(raw, out var parsed) ? parsed : (DateTimeOffset?)null;
         LicenseStatus = LicensePolicy.Evaluate(License, now, lastSeen);
         // The last-seen time only moves forward and is not written when the policy reports
-        // ClockTampered; it is stored in round-trip "O" format.
-        if (LicenseStatus != LicenseStatus.ClockTampered
+        // ClockRollback; it is stored in round-trip "O" format.
+        if (LicenseStatus != LicenseStatus.ClockRollback
             && (lastSeen is null || now > lastSeen.Value))
             Store.SetState("license_last_seen_utc", now.ToString("O"));
     }

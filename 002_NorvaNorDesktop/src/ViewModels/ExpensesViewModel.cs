@@ -79,8 +79,8 @@ public sealed partial class ExpensesViewModel : ObservableObject, IRefreshable
 
         // Requiring at least one scope also guarantees SelectedScope is set when Save dereferences
         // it.
-        CanCreate = session.Can(Permission.CreateExpense) && s.AllowsNewWork && Scopes.Count > 0;
-        CreateBlockedReason = !session.Can(Permission.CreateExpense)
+        CanCreate = session.Can(Permission.ExpensesCreate) && s.AllowsNewWork && Scopes.Count > 0;
+        CreateBlockedReason = !session.Can(Permission.ExpensesCreate)
             ? "Votre rôle ne permet pas de saisir des dépenses."
             : !s.AllowsNewWork ? "Licence expirée : nouvelles saisies bloquées." : null;
 
@@ -110,7 +110,7 @@ public sealed partial class ExpensesViewModel : ObservableObject, IRefreshable
             ?? PaymentMethods.FirstOrDefault(m => m.Name == "Espèce") ?? PaymentMethods.FirstOrDefault();
 
         ListsWarning = ExpenseTypes.Count == 0
-            ? (_session.Can(Permission.EditReference)
+            ? (_session.Can(Permission.AdminSettings)
                 ? "Aucun type de dépense pour cette liste. Ajoutez-les dans Paramètres."
                 : "Aucun type de dépense configuré. Demandez à l'administrateur de les ajouter (Paramètres).")
             : null;

@@ -41,10 +41,10 @@ public sealed partial class LicenseViewModel : ObservableObject
             return _s.LicenseStatus switch
             {
                 LicenseStatus.Valid => "Licence valide.",
-                LicenseStatus.GracePeriod => "Licence expirée : période de grâce en cours.",
-                LicenseStatus.ExpiredNewWorkBlocked =>
+                LicenseStatus.Grace => "Licence expirée : période de grâce en cours.",
+                LicenseStatus.Expired =>
                     "Licence expirée : les nouvelles saisies sont bloquées. Synchronisation et consultation restent possibles.",
-                LicenseStatus.ClockTampered => "Date du PC incohérente. Corrigez la date et l'heure puis relancez.",
+                LicenseStatus.ClockRollback => "Date du PC incohérente. Corrigez la date et l'heure puis relancez.",
                 LicenseStatus.Invalid => "La licence installée est invalide.",
                 _ => "Aucune licence installée.",
             };
@@ -69,7 +69,7 @@ public sealed partial class LicenseViewModel : ObservableObject
         }
         var status = _s.LicenseStatus;
         // Grace period counts as success, so an expired licence still in grace activates.
-        if (status is LicenseStatus.Valid or LicenseStatus.GracePeriod)
+        if (status is LicenseStatus.Valid or LicenseStatus.Grace)
         {
             Message = null;
             _onActivated();

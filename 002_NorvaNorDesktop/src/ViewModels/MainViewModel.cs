@@ -1,8 +1,8 @@
 /*
  * Decides which screen fills Current. A configuration message appears when services are missing,
- * and the licence screen when a configured check finds the licence expired or suspended. Otherwise
- * the user goes from the site chooser to login to the shell. Each screen gets callbacks into these
- * methods, so navigation returns through here.
+ * and the licence screen when a configured check finds the licence expired or the clock rolled
+ * back. Otherwise the user goes from the site chooser to login to the shell. Each screen gets
+ * callbacks into these methods, so navigation returns through here.
  */
 using NorvaNor.Desktop.Config;
 using NorvaNor.Desktop.Services;
@@ -41,11 +41,11 @@ public sealed partial class MainViewModel : ObservableObject
         var s = _services!;
         // L'écran de licence ne bloque le démarrage QUE si la vérification
         // de licence est configurée ET que la licence est expirée ou
-        // suspendue. Sinon le client démarre normalement.
+        // que l'horloge du PC a été reculée. Sinon le client démarre normalement.
         if (s.LicenseCheckConfigured
-            && s.LicenseStatus is LicenseStatus.Expired or LicenseStatus.Suspended)
+            && s.LicenseStatus is LicenseStatus.Expired or LicenseStatus.ClockRollback)
         {
-            Current = new LicenseViewModel(s, ShowStart, mainViewCanLogout: true);
+            Current = new LicenseViewModel(s, ShowStart, standalone: true);
             return;
         }
         Current = new SiteChooserViewModel(s, site => ShowLogin(site), StartupNotice);
@@ -58,8 +58,8 @@ public sealed partial class MainViewModel : ObservableObject
     {
         _services!.Session = session;
         Current = new ShellViewModel(_services, site, session,
-            logout: () => { _services.Session = null; ShowStart(); },
-            switchSite: () => { _services.Session = null; ShowLogin(site, session.Username); });
+            switchSite: () => { _services.Session = null; ShowStart(); },
+            reconnect: () => { _services.Session = null; ShowLogin(site, session.Username); });
     }
 }
 

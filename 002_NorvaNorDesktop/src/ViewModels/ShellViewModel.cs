@@ -51,12 +51,12 @@ public sealed partial class ShellViewModel : ObservableObject, IDisposable
 
         // Entries hold factories rather than pages, so a page view model is built anew each time
         // its entry is selected.
-        if (session.Can(Permission.SaleRead))
+        if (session.Can(Permission.CatalogRead))
         {
             Nav.Add(new("Articles", "\uE8EC", () => new ArticlesViewModel(s, site)));
         }
 
-        if (session.Can(Permission.ExpenseWrite))
+        if (session.Can(Permission.ExpensesCreate))
         {
             // Receives Refresh so an expense queued here updates the pending count right away
             // instead of at the next tick.
@@ -66,14 +66,14 @@ public sealed partial class ShellViewModel : ObservableObject, IDisposable
         // La file est lisible même hors ligne.
         Nav.Add(new("Synchronisation", "\uE895", () => new SyncQueueViewModel(s, () => _ = SyncNowAsync())));
 
-        if (session.Can(Permission.SaleWrite))
+        if (session.Can(Permission.AdminSettings))
         {
             Nav.Add(new("Paramètres", "\uE713", () => new SettingsViewModel(s)));
         }
 
         Nav.Add(new("Modules à confirmer", "\uE9D5", () => new PendingModulesViewModel()));
         Nav.Add(new("Mises à jour", "\uE896", () => new UpdatesViewModel(s)));
-        Nav.Add(new("Licence", "\uE8D7", () => new LicenseViewModel(s, () => { }, diagnosticReadOnly: false)));
+        Nav.Add(new("Licence", "\uE8D7", () => new LicenseViewModel(s, () => { }, standalone: false)));
 
         // An offline session stays in OfflineSession, because SyncNowAsync is the only other place
         // State changes and it returns early when Session.IsOffline.
@@ -105,8 +105,8 @@ public sealed partial class ShellViewModel : ObservableObject, IDisposable
 
     public void Refresh()
     {
-        // Counts this site's operations in any state other than Applied.
-        Pending = _s.Outbox.All().Count(o => o.SiteId == Site.Id && o.State != Domain.Sync.SyncState.Applied);
+        // Counts this site's operations in any state other than Confirmed.
+        Pending = _s.Outbox.All().Count(o => o.SiteId == Site.Id && o.State != Domain.Sync.SyncState.Confirmed);
         var success = _s.Catalog.LastSuccess(Site.Id);
         LastSync = success is null ? "jamais" : success.Value.LocalDateTime.ToString("dd/MM HH:mm");
     }
@@ -204,9 +204,9 @@ public sealed partial class SiteChooserViewModel : ObservableObject
             : s.LicenseStatus switch
             {
                 Domain.Licensing.LicenseStatus.Valid => $"Licence valide jusqu'au {s.License.ExpiresUtc.LocalDateTime:dd/MM/yyyy}",
-                Domain.Licensing.LicenseStatus.Expired => "Licence expirée : période de grâce en cours. Contactez le fournisseur.",
-                Domain.Licensing.LicenseStatus.ReadOnly => "Licence expirée : consultation, synchronisation et export uniquement.",
-                Domain.Licensing.LicenseStatus.SystemClockWarning => "L'horloge du PC semble avoir été reculée. Corrigez la date et l'heure.",
+                Domain.Licensing.LicenseStatus.Grace => "Licence expirée : période de grâce en cours. Contactez le fournisseur.",
+                Domain.Licensing.LicenseStatus.Expired => "Licence expirée : consultation, synchronisation et export uniquement.",
+                Domain.Licensing.LicenseStatus.ClockRollback => "L'horloge du PC semble avoir été reculée. Corrigez la date et l'heure.",
                 _ => "Licence absente",
             };
         // The stored list fills the cards immediately; RefreshAsync then replaces them with
@@ -239,7 +239,7 @@ public sealed partial class SiteChooserViewModel : ObservableObject
         // Counts are grouped once per fill; a site with nothing queued gets 0 through
         // GetValueOrDefault.
         var queued = _s.Outbox.All()
-            .Where(o => o.State != Domain.Sync.SyncState.Applied)
+            .Where(o => o.State != Domain.Sync.SyncState.Confirmed)
             .GroupBy(o => o.SiteId).ToDictionary(g => g.Key, g => g.Count());
         Sites.Clear();
         // Disabled sites get no card.

@@ -29,9 +29,9 @@ public sealed record SyncRow(SyncOperation Op)
     public string State => Op.State switch
     {
         SyncState.Confirmed => "Confirmée",
-        SyncState.NonRetryableRejection => "Refusée par le serveur",
+        SyncState.Rejected => "Refusée par le serveur",
         SyncState.Conflict => "Conflit à résoudre",
-        SyncState.RequiresUserAction => Op.NextAttemptUtc?.Year == 9999
+        SyncState.Failed => Op.NextAttemptUtc?.Year == 9999
             ? "Échec : vérification manuelle" : "Échec : nouvel essai automatique",
         SyncState.Sending => "Envoi en cours",
         _ => "En attente",
@@ -41,7 +41,7 @@ public sealed record SyncRow(SyncOperation Op)
     /// <summary>
     /// Seules les opérations en conflit ou en échec peuvent être relancées.
     /// </summary>
-    public bool CanRetry => Op.State is SyncState.RequiresUserAction or SyncState.Conflict;
+    public bool CanRetry => Op.State is SyncState.Failed or SyncState.Conflict;
 }
 
 public sealed partial class SyncQueueViewModel : ObservableObject, IRefreshable
@@ -124,17 +124,17 @@ public sealed partial class UpdatesViewModel(AppServices s) : ObservableObject
         try
         {
             var result = await s.Updates.CheckAsync(s.Config.UpdateChannel);
-            // RequiredOverdue also sets the manifest and the required flag, but its status text
+            // Unsupported also sets the manifest and the required flag, but its status text
             // falls to the default branch and comes from the result message.
-            Available = result.Status is NorvaNor.Infrastructure.Updates.UpdateCheckStatus.Optional
+            Available = result.Status is NorvaNor.Infrastructure.Updates.UpdateCheckStatus.Available
                 or NorvaNor.Infrastructure.Updates.UpdateCheckStatus.Required
-                or NorvaNor.Infrastructure.Updates.UpdateCheckStatus.RequiredOverdue ? result.Manifest : null;
+                or NorvaNor.Infrastructure.Updates.UpdateCheckStatus.Unsupported ? result.Manifest : null;
             IsRequired = result.Status is NorvaNor.Infrastructure.Updates.UpdateCheckStatus.Required
-                or NorvaNor.Infrastructure.Updates.UpdateCheckStatus.RequiredOverdue;
+                or NorvaNor.Infrastructure.Updates.UpdateCheckStatus.Unsupported;
             Status = result.Status switch
             {
                 NorvaNor.Infrastructure.Updates.UpdateCheckStatus.UpToDate => "Vous utilisez la dernière version.",
-                NorvaNor.Infrastructure.Updates.UpdateCheckStatus.Optional
+                NorvaNor.Infrastructure.Updates.UpdateCheckStatus.Available
                     => $"Version {result.Manifest!.Version} disponible (facultative).",
                 NorvaNor.Infrastructure.Updates.UpdateCheckStatus.Required
                     => $"Version {result.Manifest!.Version} obligatoire{(result.Manifest.RequiredDeadlineUtc is { } d ? $" avant le {d.LocalDateTime:dd/MM/yyyy}." : ".")}",
