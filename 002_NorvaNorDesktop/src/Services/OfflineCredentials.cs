@@ -16,7 +16,7 @@ namespace NorvaNor.Desktop.Services;
 public sealed class OfflineCredentials
 {
     /// <summary>Connexion hors ligne possible pendant 7 jours après la dernière connexion en ligne.</summary>
-    public static readonly TimeSpan MaxAge = TimeSpan.FromDays(7);
+    private static readonly TimeSpan MaxAge = TimeSpan.FromDays(7);
 
     private const int Iterations = 100_000;
 
