@@ -67,17 +67,23 @@ public sealed class CatalogCache
             if (change.Deleted)
             {
                 // Suppression logique TERMINALE : seulement si on n'a rien reçu de plus récent pour cette ligne.
-                cmd.CommandText = "DELETE FROM articles WHERE site_id=$site AND id=$id AND version <= $ver";
-                // Example: a stored version 7 with a tombstone at version 5 matches nothing and
-                // the row stays, while a tombstone at version 9 removes it; deleting a row that is
-                // not there does nothing.
+                cmd.CommandText =
+                    """
+                    INSERT INTO articles(site_id,id,product_id,reference,designation,price,stock,track_stock,active,version,updated_utc,deleted)
+                    VALUES($site,$id,'','','','0',0,0,0,$ver,'',1)
+                    ON CONFLICT(site_id,id) DO UPDATE SET deleted=1, version=excluded.version WHERE excluded.version >= articles.version
+                    """;
+                // Example: a stored version 7 with a tombstone at version 5 changes nothing and
+                // the row stays, while a tombstone at version 9 marks it deleted at version 9, so a
+                // late page at version 8 finds it and changes nothing; a tombstone for a row that is
+                // not there inserts it already deleted, for the same reason.
                 cmd.Parameters.AddWithValue("$ver", change.Version);
             }
             else
             {
                 // Inserts a new row, otherwise overwrites only on a strictly higher version: with
                 // 7 stored, an incoming 9 updates, while an incoming 7 (a replayed page) or 5 (a
-                // late page) leaves the row untouched.
+                // late page) leaves the row untouched; a higher version also clears a deleted mark.
                 cmd.CommandText =
                     """
                     INSERT INTO articles(site_id,id,product_id,variant_id,reference,designation,variant_label,category,price,regular_price,stock,track_stock,active,version,updated_utc)
@@ -85,7 +91,7 @@ public sealed class CatalogCache
                     ON CONFLICT(site_id,id) DO UPDATE SET product_id=excluded.product_id, variant_id=excluded.variant_id,
                       reference=excluded.reference, designation=excluded.designation, variant_label=excluded.variant_label,
                       category=excluded.category, price=excluded.price, regular_price=excluded.regular_price, stock=excluded.stock,
-                      track_stock=excluded.track_stock, active=excluded.active, version=excluded.version, updated_utc=excluded.updated_utc
+                      track_stock=excluded.track_stock, active=excluded.active, version=excluded.version, updated_utc=excluded.updated_utc, deleted=0
                     WHERE excluded.version > articles.version
                     """;
                 cmd.Parameters.AddWithValue("$pid", change.ProductId);
@@ -149,7 +155,7 @@ public sealed class CatalogCache
             FROM articles
             WHERE site_id = $site
               AND ($q IS NULL OR reference LIKE $like OR designation LIKE $like OR variant_label LIKE $like OR category LIKE $like)
-              AND ($inactive = 1 OR active = 1)
+              AND ($inactive = 1 OR active = 1) AND deleted = 0
             ORDER BY designation, variant_label LIMIT $limit
             """;
         // Blank or whitespace-only text becomes null and returns every article of the shop up to

@@ -11,7 +11,7 @@ public sealed class LocalStore
 {
     // Le schéma est la sortie commune de la phase 0 : les colonnes sont NÉCESSAIRES dès maintenant
     // pour que l'IndexedDB web soit à l'identique le moment venu. Les tables caisse s'y ajouteront par les
-    // migrations 2..n ; elles ne sont pas créées ici pour ne pas figer des formes qui proviennent des
+    // migrations 3..n ; elles ne sont pas créées ici pour ne pas figer des formes qui proviennent des
     // contrats Reglements-de-comptes et Ouverture-session-email qu'on a dû déduire.
     public static readonly IReadOnlyList<(int Version, string Name, string Sql)> Migrations =
     [
@@ -78,6 +78,9 @@ public sealed class LocalStore
 
         CREATE TABLE app_state (key TEXT PRIMARY KEY, value TEXT NOT NULL);
         """),
+        // A tombstone keeps its row, marked deleted, so that a late page cannot bring the article
+        // back (CatalogCache.ApplyPage).
+        (2, "articles_deleted", "ALTER TABLE articles ADD COLUMN deleted INTEGER NOT NULL DEFAULT 0;"),
     ];
 
     /// <summary>

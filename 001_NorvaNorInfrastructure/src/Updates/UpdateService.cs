@@ -65,13 +65,12 @@ public sealed class UpdateService
         // message.
         if (signed is null) { return new UpdateCheck(UpdateCheckStatus.UpToDate, null, null); }
 
-        byte[] manifestBytes;
-        // Undecodable base64 is reported as a signature failure, so callers get a single refusal
-        // path.
-        try { manifestBytes = Convert.FromBase64String(signed.ManifestBase64); }
+        byte[] manifestBytes, sig;
+        // Undecodable base64, in the manifest or in its signature, is reported as a signature
+        // failure, so callers get a single refusal path.
+        try { manifestBytes = Convert.FromBase64String(signed.ManifestBase64); sig = Convert.FromBase64String(signed.SignatureBase64); }
         catch (FormatException) { return new UpdateCheck(UpdateCheckStatus.InvalidSignature, null, "Manifeste illisible."); }
 
-        var sig = Convert.FromBase64String(signed.SignatureBase64);
         // The signature covers the raw decoded bytes, so verification runs before deserialization
         // and no field of an unverified manifest is ever read.
         if (!Signatures.Verify(manifestBytes, sig, publicKey))
