@@ -11,7 +11,7 @@ public class CatalogTests
 {
     static readonly DateTimeOffset Now = new(2026, 12, 18, 9, 0, 0, TimeSpan.Zero);
 
-    static Article Art(string id, long version, decimal price = 10m, bool active = true, bool deleted = false,
+    internal static Article Art(string id, long version, decimal price = 10m, bool active = true, bool deleted = false,
         string designation = "Chaise", string? variant = null) => new()
     {
         Id = id, ProductId = "p-" + id, Reference = "REF-" + id, Designation = designation, VariantLabel = variant,

@@ -4,7 +4,6 @@
  */
 using System.Net;
 using System.Web;
-using NorvaNor.Domain.Catalog;
 using NorvaNor.Domain.Sync;
 using NorvaNor.Infrastructure.Local;
 using NorvaNor.Infrastructure.Sync;
@@ -14,11 +13,6 @@ namespace NorvaNor.Tests;
 public class SyncTests
 {
     static readonly DateTimeOffset Now = new(2026, 12, 18, 9, 0, 0, TimeSpan.Zero);
-
-    static Article Art(string id, long version) => new()
-    {
-        Id = id, ProductId = "p-" + id, Reference = "REF-" + id, Designation = "Article " + id, Price = 10m, Version = version,
-    };
 
     static (SyncEngine Engine, Outbox Outbox, CatalogCache Catalog, ExpenseStore Expenses, FakeHandler Handler) Setup(
         Func<HttpRequestMessage, HttpResponseMessage> server)
@@ -45,8 +39,8 @@ public class SyncTests
                 });
             var cursor = HttpUtility.ParseQueryString(req.RequestUri.Query)["cursor"];
             return TestSupport.Answer(cursor == "0"
-                ? new CatalogPage([Art("a", 3), Art("b", 5)], 5, true)
-                : new CatalogPage([Art("c", 7)], 7, false));
+                ? new CatalogPage([CatalogTests.Art("a", 3), CatalogTests.Art("b", 5)], 5, true)
+                : new CatalogPage([CatalogTests.Art("c", 7)], 7, false));
         });
         confirmed = expenses.Save(ExpenseTests.Draft(), "ali", Now.AddMinutes(-3));
         rejected = expenses.Save(ExpenseTests.Draft(), "ali", Now.AddMinutes(-2));
