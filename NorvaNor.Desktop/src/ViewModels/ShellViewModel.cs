@@ -53,27 +53,27 @@ public sealed partial class ShellViewModel : ObservableObject, IDisposable
         // its entry is selected.
         if (session.Can(Permission.CatalogRead))
         {
-            Nav.Add(new("Articles", "\uE8EC", () => new ArticlesViewModel(s, site)));
+            Nav.Add(new("Articles", Icons.Tag, () => new ArticlesViewModel(s, site)));
         }
 
         if (session.Can(Permission.ExpensesCreate))
         {
             // Receives Refresh so an expense queued here updates the pending count right away
             // instead of at the next tick.
-            Nav.Add(new("Dépenses", "\uE8C7", () => new ExpensesViewModel(s, site, session, Refresh)));
+            Nav.Add(new("Dépenses", Icons.Money, () => new ExpensesViewModel(s, site, session, Refresh)));
         }
 
         // La file est lisible même hors ligne.
-        Nav.Add(new("Synchronisation", "\uE895", () => new SyncQueueViewModel(s, () => _ = SyncNowAsync())));
+        Nav.Add(new("Synchronisation", Icons.Sync, () => new SyncQueueViewModel(s, () => _ = SyncNowAsync())));
 
         if (session.Can(Permission.AdminSettings))
         {
-            Nav.Add(new("Paramètres", "\uE713", () => new SettingsViewModel(s)));
+            Nav.Add(new("Paramètres", Icons.Settings, () => new SettingsViewModel(s)));
         }
 
-        Nav.Add(new("Modules à confirmer", "\uE9D5", () => new PendingModulesViewModel()));
-        Nav.Add(new("Mises à jour", "\uE896", () => new UpdatesViewModel(s)));
-        Nav.Add(new("Licence", "\uE8D7", () => new LicenseViewModel(s, () => { }, standalone: false)));
+        Nav.Add(new("Modules à confirmer", Icons.Checklist, () => new PendingModulesViewModel()));
+        Nav.Add(new("Mises à jour", Icons.Download, () => new UpdatesViewModel(s)));
+        Nav.Add(new("Licence", Icons.Key, () => new LicenseViewModel(s, () => { }, standalone: false)));
 
         // An offline session stays in OfflineSession, because SyncNowAsync is the only other place
         // State changes and it returns early when Session.IsOffline.

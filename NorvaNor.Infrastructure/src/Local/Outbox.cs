@@ -98,8 +98,8 @@ public sealed class Outbox(LocalStore store)
             // Example: with attempts = 3, next = now + Backoff.Delay(3). At 8 or more, next is
             // null and a far-future timestamp is stored, so Due never returns the row again until
             // Retry resets it.
-            var next = attempts >= 8 ? (DateTimeOffset?)null
-                : now + Domain.Sync.Backoff.Delay(attempts);
+            var next = attempts >= Backoff.MaxAttempts ? (DateTimeOffset?)null
+                : now + Backoff.Delay(attempts);
             // Removes the SELECT's $id parameter. $id and $err are added again after the branch so
             // that both UPDATE statements get them.
             cmd.Parameters.Clear();
