@@ -8,6 +8,7 @@
 using System.IO;
 using NorvaNor.Desktop.Config;
 using NorvaNor.Domain.Licensing;
+using NorvaNor.Domain.Sites;
 using NorvaNor.Infrastructure.Crypto;
 using NorvaNor.Infrastructure.Local;
 using NorvaNor.Infrastructure.Sync;
@@ -101,7 +102,7 @@ public sealed class AppServices
     /// depuis le cache local. Le retour indique si la liste a été confirmée
     /// par le serveur.
     /// </summary>
-    public async Task<(IReadOnlyList<NorvaNor.Domain.Sites.Site> Sites, bool Verified, DateTimeOffset? LastVerifiedUtc)>
+    public async Task<(IReadOnlyList<Site> Sites, bool Verified, DateTimeOffset? LastVerifiedUtc)>
         LoadSitesAsync()
     {
         var live = await ReferenceApi.SitesAsync();

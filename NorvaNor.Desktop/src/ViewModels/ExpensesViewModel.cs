@@ -69,10 +69,8 @@ public sealed partial class ExpensesViewModel : ObservableObject, IRefreshable
         _onSaved = onSaved;
         _catalogs = s.References.ExpenseCatalogs();
 
-        var scopes = new List<ScopeOption>();
-        scopes.AddRange(ExpenseScopes.For(session.Role)
-            .Select(x => new ScopeOption(x, ExpenseScopes.Label(x))));
-        Scopes = scopes;
+        Scopes = ExpenseScopes.For(session.Role)
+            .Select(x => new ScopeOption(x, ExpenseScopes.Label(x))).ToList();
         // Sets the backing field directly, so OnSelectedScopeChanged does not run here; ResetForm
         // calls FillLists below instead.
         _selectedScope = Scopes.FirstOrDefault();

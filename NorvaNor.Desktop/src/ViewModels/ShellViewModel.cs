@@ -13,6 +13,7 @@ using CommunityToolkit.Mvvm.Input;
 using NorvaNor.Desktop.Services;
 using NorvaNor.Domain.Security;
 using NorvaNor.Domain.Sites;
+using NorvaNor.Domain.Sync;
 using System.Windows.Threading;
 
 namespace NorvaNor.Desktop.ViewModels;
@@ -106,7 +107,7 @@ public sealed partial class ShellViewModel : ObservableObject, IDisposable
     public void Refresh()
     {
         // Counts this site's operations in any state other than Confirmed.
-        Pending = _s.Outbox.All().Count(o => o.SiteId == Site.Id && o.State != Domain.Sync.SyncState.Confirmed);
+        Pending = _s.Outbox.All().Count(o => o.SiteId == Site.Id && o.State != SyncState.Confirmed);
         var success = _s.Catalog.LastSuccess(Site.Id);
         LastSync = success is null ? "jamais" : success.Value.LocalDateTime.ToString("dd/MM HH:mm");
     }
@@ -239,7 +240,7 @@ public sealed partial class SiteChooserViewModel : ObservableObject
         // Counts are grouped once per fill; a site with nothing queued gets 0 through
         // GetValueOrDefault.
         var queued = _s.Outbox.All()
-            .Where(o => o.State != Domain.Sync.SyncState.Confirmed)
+            .Where(o => o.State != SyncState.Confirmed)
             .GroupBy(o => o.SiteId).ToDictionary(g => g.Key, g => g.Count());
         Sites.Clear();
         // Disabled sites get no card.

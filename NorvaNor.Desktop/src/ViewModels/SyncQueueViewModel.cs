@@ -11,8 +11,11 @@ using System.Collections.ObjectModel;
 using System.IO;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using NorvaNor.Desktop.Config;
 using NorvaNor.Desktop.Services;
 using NorvaNor.Domain.Sync;
+using NorvaNor.Domain.Updates;
+using NorvaNor.Infrastructure.Updates;
 
 namespace NorvaNor.Desktop.ViewModels;
 
@@ -97,7 +100,7 @@ public sealed partial class SyncQueueViewModel : ObservableObject, IRefreshable
 public sealed partial class UpdatesViewModel(AppServices s) : ObservableObject
 {
     [ObservableProperty] private string _status = "Cliquez sur « Rechercher » pour vérifier les mises à jour.";
-    [ObservableProperty] private NorvaNor.Domain.Updates.UpdateManifest? _available;
+    [ObservableProperty] private UpdateManifest? _available;
     [ObservableProperty] private bool _isRequired;
     [ObservableProperty] private double _progress;
     [ObservableProperty] private bool _busy;
@@ -126,17 +129,17 @@ public sealed partial class UpdatesViewModel(AppServices s) : ObservableObject
             var result = await s.Updates.CheckAsync(s.Config.UpdateChannel);
             // Unsupported also sets the manifest and the required flag, but its status text
             // falls to the default branch and comes from the result message.
-            Available = result.Status is NorvaNor.Infrastructure.Updates.UpdateCheckStatus.Available
-                or NorvaNor.Infrastructure.Updates.UpdateCheckStatus.Required
-                or NorvaNor.Infrastructure.Updates.UpdateCheckStatus.Unsupported ? result.Manifest : null;
-            IsRequired = result.Status is NorvaNor.Infrastructure.Updates.UpdateCheckStatus.Required
-                or NorvaNor.Infrastructure.Updates.UpdateCheckStatus.Unsupported;
+            Available = result.Status is UpdateCheckStatus.Available
+                or UpdateCheckStatus.Required
+                or UpdateCheckStatus.Unsupported ? result.Manifest : null;
+            IsRequired = result.Status is UpdateCheckStatus.Required
+                or UpdateCheckStatus.Unsupported;
             Status = result.Status switch
             {
-                NorvaNor.Infrastructure.Updates.UpdateCheckStatus.UpToDate => "Vous utilisez la dernière version.",
-                NorvaNor.Infrastructure.Updates.UpdateCheckStatus.Available
+                UpdateCheckStatus.UpToDate => "Vous utilisez la dernière version.",
+                UpdateCheckStatus.Available
                     => $"Version {result.Manifest!.Version} disponible (facultative).",
-                NorvaNor.Infrastructure.Updates.UpdateCheckStatus.Required
+                UpdateCheckStatus.Required
                     => $"Version {result.Manifest!.Version} obligatoire{(result.Manifest.RequiredDeadlineUtc is { } d ? $" avant le {d.LocalDateTime:dd/MM/yyyy}." : ".")}",
                 _ => result.Message ?? "",
             };
@@ -168,10 +171,10 @@ public sealed partial class UpdatesViewModel(AppServices s) : ObservableObject
             // Progress arrives as a fraction and is scaled to percent; for example, 0.42 becomes
             // 42.
             var installer = await s.Updates.DownloadAndVerifyAsync(m, new Progress<double>(p => Progress = p * 100));
-            var backupDir = Path.Combine(Config.AppConfig.UserDataDir, "backups");
+            var backupDir = Path.Combine(AppConfig.UserDataDir, "backups");
             // Runs only after the download has been verified, so a failed download never reaches
             // this step.
-            NorvaNor.Infrastructure.Updates.UpdateService.PrepareInstall(
+            UpdateService.PrepareInstall(
                 s.Store, backupDir, m, s.InstalledVersion);
             // Passes the current process id through /WAITPID, and the Shutdown call right after
             // lets this process exit.
@@ -208,7 +211,7 @@ public sealed partial class UpdatesViewModel(AppServices s) : ObservableObject
         // Success means the running version is at least the target; for example, running 2.1.0
         // against a target of 2.0.5 counts as installed. Otherwise the message reports the backup
         // path.
-        return Domain.Updates.SemVer.Compare(s.InstalledVersion, to) >= 0
+        return SemVer.Compare(s.InstalledVersion, to) >= 0
             ? $"Mise à jour vers la version {to} installée."
             : $"La mise à jour vers la version {to} n'a pas abouti : la version {s.InstalledVersion} "
               + $"est toujours active. Vos données sont intactes (sauvegarde : {backup}).";

@@ -49,7 +49,7 @@ public sealed class ExpenseStore
         // expenses.operation_id references outbox(operation_id) and LocalStore.Open enables
         // foreign keys, so the expense insert succeeds only once the queued row exists in this
         // transaction, which is why this call comes first.
-        Outbox.Enqueue(conn, tx, new NorvaNor.Domain.Sync.SyncOperation
+        Outbox.Enqueue(conn, tx, new SyncOperation
         {
             OperationId = id,
             SiteId = draft.SiteId,

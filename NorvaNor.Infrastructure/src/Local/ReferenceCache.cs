@@ -3,6 +3,7 @@
  * wrapped with the UTC time it was saved. Reads return a fallback, with no timestamp, when the
  * entry is missing, deserializes to null or is not valid JSON.
  */
+using System.Text.Json;
 using NorvaNor.Domain.Cash;
 using NorvaNor.Domain.Sites;
 
@@ -31,7 +32,7 @@ public sealed class ReferenceCache(LocalStore store)
     public ExpenseCatalogs ExpenseCatalogs() => Load("ref:expense_catalogs", Domain.Cash.ExpenseCatalogs.Empty).Value;
 
     private void Save<T>(string key, T value) =>
-        store.SetState(key, System.Text.Json.JsonSerializer.Serialize(new Stamped<T>(value, DateTimeOffset.UtcNow), Json.Options));
+        store.SetState(key, JsonSerializer.Serialize(new Stamped<T>(value, DateTimeOffset.UtcNow), Json.Options));
 
     private (T Value, DateTimeOffset? Saved) Load<T>(string key, T fallback)
     {
@@ -39,10 +40,10 @@ public sealed class ReferenceCache(LocalStore store)
         if (raw is null) return (fallback, null);
         try
         {
-            var s = System.Text.Json.JsonSerializer.Deserialize<Stamped<T>>(raw, Json.Options);
+            var s = JsonSerializer.Deserialize<Stamped<T>>(raw, Json.Options);
             return s is null ? (fallback, null) : (s.Value, s.SavedUtc);
         }
-        catch (System.Text.Json.JsonException) { return (fallback, null); }
+        catch (JsonException) { return (fallback, null); }
     }
 
     private sealed record Stamped<T>(T Value, DateTimeOffset SavedUtc);

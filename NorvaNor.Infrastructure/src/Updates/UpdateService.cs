@@ -7,6 +7,7 @@
  * installer.
  */
 using System.Net.Http.Json;
+using System.Text.Json;
 using NorvaNor.Domain.Updates;
 using NorvaNor.Infrastructure.Crypto;
 using NorvaNor.Infrastructure.Local;
@@ -79,7 +80,7 @@ public sealed class UpdateService
                 "Signature du manifeste invalide : mise à jour refusée.");
         }
 
-        var m = System.Text.Json.JsonSerializer.Deserialize<UpdateManifest>(manifestBytes, Json.Options)!;
+        var m = JsonSerializer.Deserialize<UpdateManifest>(manifestBytes, Json.Options)!;
         // A paused manifest, or one where SemVer.Compare returns zero or less, means nothing to
         // do. This check comes first, so a paused feed reports UpToDate even when the installed
         // version is below MinimumSupportedVersion.
@@ -165,7 +166,7 @@ public sealed class UpdateService
         var bak = store.Backup(backupDir);
         // Records the source version, the target version and the backup folder as JSON; the @from
         // escape serializes as the property name from.
-        store.SetState("pending_update", System.Text.Json.JsonSerializer.Serialize(new
+        store.SetState("pending_update", JsonSerializer.Serialize(new
         {
             @from = installedVersion,
             to = m.Version,
