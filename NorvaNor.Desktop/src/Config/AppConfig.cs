@@ -10,7 +10,7 @@ using NorvaNor.Infrastructure;
 namespace NorvaNor.Desktop.Config;
 
 /// <summary>Valeurs écrites par l'installeur dans c:\ProgramData\NorvaNor\config.json
-/// (§ 2.8 — l'installeur renseigne l'adresse du serveur).</summary>
+/// (l'installeur renseigne l'adresse du serveur).</summary>
 public sealed record AppConfig
 {
     public required string ApiBaseUrl { get; init; }
@@ -32,7 +32,7 @@ public sealed record AppConfig
 
     public static string ConfigPath => Path.Combine(ProgramDataDir, "config.json");
 
-    /// <summary>Licence hors-ligne (§ 2.7) : déposer son contenu dans ce fichier.</summary>
+    /// <summary>Licence hors-ligne : déposer son contenu dans ce fichier.</summary>
     public static string LicensePath => Path.Combine(ProgramDataDir, "license.txt");
 
     /// <returns>(config, null) ou (null, message d'erreur en français).</returns>
@@ -66,5 +66,5 @@ public sealed record AppConfig
     }
 }
 
-/// <summary>Défauts de l'écran des charges (§ 5.9).</summary>
+/// <summary>Défauts de l'écran des charges.</summary>
 public sealed record ExpenseDefaults(bool AffectsCash = true);

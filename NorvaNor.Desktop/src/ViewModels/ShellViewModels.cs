@@ -4,15 +4,15 @@
  */
 namespace NorvaNor.Desktop.ViewModels;
 
-/// <summary>Indicateur de connexion affiché en permanence (§ 5.3).</summary>
+/// <summary>Indicateur de connexion affiché en permanence.</summary>
 public enum ConnectionState
 {
     Online,
 
-    /// <summary>Réseau absent (§ 5.4).</summary>
+    /// <summary>Réseau absent.</summary>
     Offline,
 
-    /// <summary>Session hors-ligne, sans jeton serveur (§ 2.1).</summary>
+    /// <summary>Session hors-ligne, sans jeton serveur.</summary>
     OfflineSession,
 
     SessionExpired,

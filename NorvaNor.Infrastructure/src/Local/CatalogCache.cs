@@ -15,7 +15,7 @@ namespace NorvaNor.Infrastructure.Local;
 /// <summary>
 /// Cache des articles et curseur de sync catalogue par boutique.
 ///
-/// Les écarts de prix sont dangereux à l'encaissement : la recherche client et la recherche caisse lisent donc ce même cache (contrat MOBILE, G1).
+/// Les écarts de prix sont dangereux à l'encaissement : la recherche client et la recherche caisse lisent donc ce même cache.
 /// Un backend plus ancien NE DOIT PAS écraser une ligne plus récente. La clause <c>excluded.version &gt; articles.version</c> interdit ce
 /// recul même si une page arrive en retard, hors ordre, ou se chevauche (la dernière ligne du lot précédent est renvoyée avec le suivant).
 /// La suppression logique est TERMINALE : on ne supprime jamais une ligne dont une version ultérieure a déjà abouti.
@@ -140,7 +140,7 @@ public sealed class CatalogCache
 
     /// <summary>
     /// Recherche dans le cache local. C'est LA source de la caisse : pas d'autre recherche embarquée.
-    /// Les inactifs sont exclus par défaut (README § catalogue, point 9).
+    /// Les inactifs sont exclus par défaut.
     /// </summary>
     public IReadOnlyList<Article> Search(string siteId, string? text, bool includeInactive = false, int limit = 500)
     {

@@ -5,14 +5,14 @@ namespace NorvaNor.Infrastructure.Local;
 /// <summary>
 /// Magasin local : une base SQLite propre au poste (mono-utilisateur — aucun accès réseau).
 /// Trois composants s'y branchent dans la version complète : la file d'attente (Outbox), le cache catalogue
-/// et la sauvegarde locale (SauvegardeLocale.md) — les migrations appartiennent à cette chaîne transverse.
+/// et la sauvegarde locale — les migrations appartiennent à cette chaîne transverse.
 /// </summary>
 public sealed class LocalStore
 {
-    // Le schéma est la sortie commune de la phase 0 : les colonnes sont NÉCESSAIRES dès maintenant
+    // Le schéma est le socle commun : les colonnes sont NÉCESSAIRES dès maintenant
     // pour que l'IndexedDB web soit à l'identique le moment venu. Les tables caisse s'y ajouteront par les
-    // migrations 3..n ; elles ne sont pas créées ici pour ne pas figer des formes qui proviennent des
-    // contrats Reglements-de-comptes et Ouverture-session-email qu'on a dû déduire.
+    // migrations 3..n ; elles ne sont pas créées ici pour ne pas figer des formes qu'on a dû
+    // déduire.
     public static readonly IReadOnlyList<(int Version, string Name, string Sql)> Migrations =
     [
         (1, "initial",
